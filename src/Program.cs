@@ -1,0 +1,11 @@
+namespace Fifteen{
+#if WINDOWS || XBOX
+    static class Program{
+        static void Main(string[] args){
+            using (MainGame game = new MainGame()){
+                game.Run();
+            }
+        }
+    }
+#endif
+}
