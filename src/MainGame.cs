@@ -9,7 +9,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
-using Microsoft.Xna.Framework.Storage;
 
 #endregion
 
@@ -1318,7 +1317,9 @@ namespace Fifteen
             this.GraphicsDevice.Clear(Color.White);
             Viewport screen = graphics.GraphicsDevice.Viewport;
 
-            spriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.BackToFront, SaveStateMode.SaveState);
+            // Every sprite is drawn at depth 0, where MonoGame's back-to-front sort does not keep
+            // the order of submission that the shadows, frames and panels rely on: Deferred does.
+            spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied);
 
             // While the Guide overlay is open, only the 3D scene is drawn, and the menus are
             // hidden underneath it.
@@ -1930,6 +1931,7 @@ namespace Fifteen
 
         private void DrawScene(bool IsMainMenu)
         {
+            GraphicsDevice.DepthStencilState = DepthStencilState.Default;
             #region View
             if (IsMainMenu)
             {
