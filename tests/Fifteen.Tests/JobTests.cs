@@ -203,6 +203,8 @@ namespace Fifteen.Tests
             Assert.Equal(2, g.StudioGet<List<Color[]>>("paintingHistory").Count);
             yield return g.Tap(Buttons.Back);
             Assert.Equal(Color.White, centre());
+            yield return g.Tap(Buttons.Back);
+            Assert.Single(g.StudioGet<List<Color[]>>("paintingHistory"));
 
             g.Pad.Held.Add(Buttons.B);
             yield return g.Tap(Buttons.DPadDown);
