@@ -1931,6 +1931,7 @@ namespace Fifteen
 
         private void DrawScene(bool IsMainMenu)
         {
+            // The last sprite batch switched the depth test off.
             GraphicsDevice.DepthStencilState = DepthStencilState.Default;
             #region View
             if (IsMainMenu)

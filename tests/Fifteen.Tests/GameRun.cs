@@ -96,7 +96,7 @@ namespace Fifteen.Tests
             typeof(MainGame).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).SetValue(Main, value);
         }
 
-        public string State => typeof(MainGame).GetField("currentGameState", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Main).ToString();
+        public string State => Get<object>("currentGameState").ToString();
         public IList Puzzles => Get<IList>("puzzle");
         public Puzzle PuzzleAt(int index) => (Puzzle)Puzzles[index];
         public object Studio => Get<object>("paintStudio");
