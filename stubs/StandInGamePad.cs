@@ -1,7 +1,7 @@
 // STAND-IN, not the real thing: an Xbox 360 controller for machines that have none. It attaches
 // one SDL virtual game controller, which MonoGame's own GamePad reads as PlayerIndex.One, and
-// sets its buttons, triggers and sticks each frame from the keyboard (keys in README.md) and from
-// the buttons a test puts in Held.
+// sets its buttons, triggers and sticks from the keyboard (keys in README.md) as each key goes down
+// or up, and each frame from the buttons a test puts in Held.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -42,6 +42,8 @@ namespace Fifteen
         public readonly HashSet<Buttons> Held = new HashSet<Buttons>();
 
         readonly IntPtr joystick;
+        readonly HashSet<Buttons> keysDown = new HashSet<Buttons>();
+        readonly Action pumpEvents;
 
         public StandInGamePad(Game game) : base(game)
         {
@@ -53,14 +55,36 @@ namespace Fifteen
                 resolverSet = true;
             }
             joystick = SDL_JoystickOpen(SDL_JoystickAttachVirtual(1, 6, 15, 0));
+            // The window reports keys while MonoGame pumps events, before Update: the game reads
+            // the pad as it is in this frame, as it would a real one.
+            game.Window.KeyDown += (sender, e) => Key(e.Key, true);
+            game.Window.KeyUp += (sender, e) => Key(e.Key, false);
+            // A tick that is behind runs several Updates without pumping events in between, so a key
+            // let go during a long Update (the keyboard stand-in waits on the terminal) would reach
+            // the game an Update late: each Update ends by pumping MonoGame's events.
+            object platform = typeof(Game).GetField("Platform", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game);
+            pumpEvents = (Action)Delegate.CreateDelegate(typeof(Action), platform, "SdlRunLoop");
+        }
+
+        void Key(Keys key, bool down)
+        {
+            if (!KeyMap.TryGetValue(key, out Buttons button)) return;
+            if (down) keysDown.Add(button);
+            else keysDown.Remove(button);
+            Apply();
         }
 
         public override void Update(GameTime gameTime)
         {
+            Apply();
+            pumpEvents();
+            base.Update(gameTime);
+        }
+
+        void Apply()
+        {
             HashSet<Buttons> down = new HashSet<Buttons>(Held);
-            KeyboardState keyboard = Keyboard.GetState();
-            foreach (KeyValuePair<Keys, Buttons> key in KeyMap)
-                if (keyboard.IsKeyDown(key.Key)) down.Add(key.Value);
+            down.UnionWith(keysDown);
 
             for (int i = 0; i < buttonOrder.Length; i++)
                 SDL_JoystickSetVirtualButton(joystick, i, (byte)(down.Contains(buttonOrder[i]) ? 1 : 0));
@@ -71,7 +95,6 @@ namespace Fifteen
             SDL_JoystickSetVirtualAxis(joystick, 4, down.Contains(Buttons.LeftTrigger) ? short.MaxValue : short.MinValue);
             SDL_JoystickSetVirtualAxis(joystick, 5, down.Contains(Buttons.RightTrigger) ? short.MaxValue : short.MinValue);
             SDL_JoystickUpdate();
-            base.Update(gameTime);
         }
 
         void SetAxis(int axis, HashSet<Buttons> down, Buttons negative, Buttons positive)

@@ -19,13 +19,14 @@ namespace Fifteen.Tests
     /// Starts MainGame with the stand-in pad as Program.Main does, and plays a script through
     /// that pad frame by frame. A script yields null to wait one frame, or a nested script.
     /// </summary>
-    class GameRun : GameComponent
+    class GameRun : DrawableGameComponent
     {
         public readonly MainGame Main;
         public readonly StandInGamePad Pad;
         public readonly StringWriter Output = new StringWriter();
         readonly Stack<IEnumerator> scripts = new Stack<IEnumerator>();
         int frames;
+        public int Draws;
 
         GameRun(MainGame game, StandInGamePad pad) : base(game)
         {
@@ -84,6 +85,11 @@ namespace Fifteen.Tests
                 else return;
             }
             Game.Exit();
+        }
+
+        public override void Draw(GameTime gameTime)
+        {
+            Draws++;
         }
 
         public T Get<T>(string field)

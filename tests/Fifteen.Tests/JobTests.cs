@@ -235,7 +235,9 @@ namespace Fifteen.Tests
             Color[] canvas = g.StudioGet<List<Color[]>>("paintingHistory").Last();
             for (int i = 0; i < canvas.Length; i++)
                 canvas[i] = new Color(i % 512 / 128 * 60, i / 512 / 128 * 60, 0);
-            yield return g.Frames(2);
+            // Saving takes the picture as last drawn; a slow tick can run many updates between draws.
+            int draws = g.Draws;
+            yield return g.Until(() => g.Draws > draws);
             yield return g.Tap(Buttons.Start);
             Assert.Equal("PaintStudio_pausemenu", g.State);
             yield return g.Tap(Buttons.DPadDown);

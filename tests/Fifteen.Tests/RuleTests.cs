@@ -141,6 +141,7 @@ namespace Fifteen.Tests
             yield return g.SelectMenuItem(2);
             yield return g.Tap(Buttons.Start);
             yield return g.Tap(Buttons.A);
+            Assert.Equal("DialogBox", g.State);
             yield return g.Tap(Buttons.A);
             Assert.Equal("PaintStudio_pausemenu", g.State);
             Assert.Equal(24, g.Puzzles.Count);
