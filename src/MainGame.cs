@@ -149,8 +149,12 @@ namespace Fifteen
                     currentGameState = GameState.DialogBox;
 
                     // Index 1 is where endGetProfile inserts the gamer picture, so this drops that
-                    // entry when its owner signs out.
-                    puzzle.RemoveAt(1);
+                    // entry when its owner signs out. Only a signed-in gamer who is not a guest
+                    // has one, the same condition the main menu's B uses.
+                    if (signedInGamer != null && !signedInGamer.IsGuest)
+                    {
+                        puzzle.RemoveAt(1);
+                    }
                 }
             }
         }
@@ -1155,11 +1159,11 @@ namespace Fifteen
                             activePuzzle = 0;
                         }
 
-                        // When the step lands on a puzzle that is not editable, one more step is
-                        // taken. The wrap checks below then bring the index back into range.
-                        if (!puzzle[activePuzzle].IsEditable)
+                        // While the step lands on a puzzle that is not editable, steps go on,
+                        // wrapping at the end. Index 0 is editable, so the stepping always ends.
+                        while (!puzzle[activePuzzle].IsEditable)
                         {
-                            activePuzzle++;
+                            activePuzzle = (activePuzzle + 1) % puzzle.Count;
                         }
                     }
                     else if (IsButtonDownOnce(Buttons.DPadLeft) || IsButtonDownOnce(Buttons.RightThumbstickLeft))
@@ -1172,9 +1176,9 @@ namespace Fifteen
                             activePuzzle = puzzle.Count - 1;
                         }
 
-                        if (!puzzle[activePuzzle].IsEditable)
+                        while (!puzzle[activePuzzle].IsEditable)
                         {
-                            activePuzzle--;
+                            activePuzzle = (activePuzzle + puzzle.Count - 1) % puzzle.Count;
                         }
                     }
 

@@ -89,6 +89,12 @@ namespace Fifteen.Tests
             yield return g.Tap(Buttons.B);
             Assert.Equal(23, g.Puzzles.Count);
             Assert.Equal("Standard Numbers", g.PuzzleAt(1).title);
+            yield return g.Tap(Buttons.Start);
+            yield return g.Tap(Buttons.BigButton);
+            Assert.Equal("DialogBox", g.State);
+            yield return g.Tap(Buttons.A);
+            Assert.Equal(23, g.Puzzles.Count);
+            Assert.Equal("Standard Numbers", g.PuzzleAt(1).title);
         }
 
         [Fact]
@@ -150,12 +156,20 @@ namespace Fifteen.Tests
         [Fact]
         public void LoadSkipsPicturesThatAreNotEditableAndClearWhitensTheCanvas()
         {
-            GameRun.Play(Load, "One:Sam", trial: false);
+            GameRun.Play(Load, "One:Sam:live:Ann,Bob", trial: false);
         }
 
         static IEnumerable Load(GameRun g)
         {
             yield return g.ToMainMenu();
+            yield return g.SelectMenuItem(0);
+            yield return g.Tap(Buttons.Y);
+            yield return g.Tap(Buttons.A);
+            yield return g.Tap(Buttons.Y);
+            yield return g.Tap(Buttons.DPadLeft);
+            yield return g.Tap(Buttons.A);
+            Assert.Equal(26, g.Puzzles.Count);
+            yield return g.Tap(Buttons.B);
             yield return g.SelectMenuItem(2);
             yield return g.Tap(Buttons.Start);
             for (int i = 0; i < 3; i++) yield return g.Tap(Buttons.DPadDown);
@@ -176,7 +190,18 @@ namespace Fifteen.Tests
             Assert.Equal("PaintStudio", g.State);
             Assert.All(g.StudioGet<List<Color[]>>("paintingHistory").Last(), c => Assert.Equal(Color.White, c));
             yield return g.Tap(Buttons.Start);
-            for (int i = 0; i < 3; i++) yield return g.Tap(Buttons.DPadDown);
+            yield return g.Tap(Buttons.DPadDown);
+            yield return g.Tap(Buttons.DPadDown);
+            yield return g.Tap(Buttons.A);
+            Assert.Equal("PaintStudio_loadpuzzle", g.State);
+            yield return g.Tap(Buttons.DPadLeft);
+            Assert.Equal("Checker", g.PuzzleAt(g.Get<int>("activePuzzle")).title);
+            yield return g.Tap(Buttons.A);
+            Assert.Equal("PaintStudio", g.State);
+            g.PuzzleAt(23).miniMap.GetData(picture);
+            Assert.Equal(picture, g.StudioGet<List<Color[]>>("paintingHistory").Last());
+            yield return g.Tap(Buttons.Start);
+            yield return g.Tap(Buttons.DPadDown);
             yield return g.Tap(Buttons.A);
             Assert.Equal("MainMenu", g.State);
         }
