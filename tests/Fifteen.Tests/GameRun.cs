@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
@@ -69,6 +70,9 @@ namespace Fifteen.Tests
             }
             finally
             {
+                // MonoGame deletes a disposed game's GL context in the next game's loop, but SDL has
+                // quit and freed it by then, and the next game's context can stand at that address.
+                ((IList)typeof(GraphicsDevice).GetField("_disposeContexts", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
                 Console.SetOut(console);
                 Guide.SimulateTrialMode = true;
             }
