@@ -145,13 +145,15 @@ namespace Fifteen
 
                 if (currentGameState != GameState.ActivationScreen && currentGameState != GameState.StartUp)
                 {
+                    // While the profile is still loading, endGetProfile has not inserted it yet.
+                    bool profileLoaded = currentGameState != GameState.LoadingGamer;
                     currentDialogBox = 0;
                     currentGameState = GameState.DialogBox;
 
                     // Index 1 is where endGetProfile inserts the gamer picture, so this drops that
                     // entry when its owner signs out. Only a signed-in gamer who is not a guest
-                    // has one, the same condition the main menu's B uses.
-                    if (signedInGamer != null && !signedInGamer.IsGuest)
+                    // has one, the same condition the main menu's B uses, once it has loaded.
+                    if (signedInGamer != null && !signedInGamer.IsGuest && profileLoaded)
                     {
                         puzzle.RemoveAt(1);
                     }
@@ -1073,6 +1075,13 @@ namespace Fifteen
                                     }
                                 }
 
+                                // The painting and its pieces were made only for this comparison.
+                                tex.Dispose();
+                                foreach (Texture2D piece in pieces)
+                                {
+                                    piece.Dispose();
+                                }
+
                                 if (!identity)
                                 {
                                     Guide.BeginShowKeyboardInput(player, "Name Puzzle", "Name your puzzle.", "Puzzle " + puzzle.Count.ToString(), new AsyncCallback(textInput.SetText), null);
@@ -1785,9 +1794,12 @@ namespace Fifteen
 
             if (signedInGamer != null && currentGameState == GameState.MainMenu)
             {
-                // Index 1 is the gamer picture whenever a gamer is signed in, since endGetProfile
-                // inserted it there.
-                spriteBatch.Draw(puzzle[1].miniMap, new Rectangle(150, 150, 75, 75), Color.White);
+                // Index 1 is the gamer picture whenever a gamer who is not a guest is signed in,
+                // since endGetProfile inserted it there.
+                if (!signedInGamer.IsGuest)
+                {
+                    spriteBatch.Draw(puzzle[1].miniMap, new Rectangle(150, 150, 75, 75), Color.White);
+                }
 
                 string timeOfDay = "";
 

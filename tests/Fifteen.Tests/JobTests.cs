@@ -294,6 +294,11 @@ namespace Fifteen.Tests
             yield return g.Tap(Buttons.A);
             yield return g.ToMainMenu();
             Assert.Equal("Gamerpicture", g.PuzzleAt(1).title);
+
+            // A sign-out while the profile is still loading: the picture is not in the list yet.
+            yield return g.Tap(Buttons.B);
+            yield return g.Tap(Buttons.A, Buttons.BigButton);
+            Assert.Equal("Standard Numbers", g.PuzzleAt(2).title);
         }
 
         [Fact]
