@@ -206,9 +206,9 @@ namespace Fifteen
             Color[] colourData = { Color.White };
             blankTexture.SetData(colourData);
 
-            dialogBox.Add(new DialogBox("Game Profile Changed", "Signed in player status on the active \ncontroller has changed. \nYou have been returned to the Activationscreen", 1));
-            dialogBox.Add(new DialogBox("Paint Studio", "Puzzle contains pieces equal to each other.\nI recommend you paint a litte longer!", 5));
-            dialogBox.Add(new DialogBox("Buy Indie Game", "Paintstudio only availible in full version!", 1));
+            dialogBox.Add(new DialogBox("Game Profile Changed", "Signed in player status on the active \ncontroller has changed. \nYou have been returned to the Activationscreen", (int)GameState.ActivationScreen));
+            dialogBox.Add(new DialogBox("Paint Studio", "Puzzle contains pieces equal to each other.\nI recommend you paint a litte longer!", (int)GameState.PaintStudio));
+            dialogBox.Add(new DialogBox("Buy Indie Game", "Paintstudio only availible in full version!", (int)GameState.ActivationScreen));
 
             InGamePauseMenu = new PauseMenu(3, graphics.GraphicsDevice.Viewport, blankTexture, "Resume", "Restart", "Quit");
             #endregion
@@ -1871,7 +1871,7 @@ namespace Fifteen
         {
             // Sizes are written for a 1080-line screen and scaled to the real viewport height. For
             // example, on 720 lines, 0.8 becomes about 0.53.
-            return graphics.GraphicsDevice.Viewport.Height / 1080.0f * size;
+            return graphics.GraphicsDevice.Viewport.Height / (float)ScreenHeight * size;
         }
 
         public void DrawControls(params string[] strings)
