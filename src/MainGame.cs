@@ -666,7 +666,7 @@ namespace Fifteen
                                 friendCollection[selectedFriend].BeginGetProfile(new AsyncCallback(endGetFriend), null);
                                 // The message compose overlay opens together with the profile
                                 // request. The request's callback then sets SubMenu_newgame.
-                                Guide.ShowComposeMessage(player, "Hey " + friendCollection[selectedFriend].Gamertag + "! I just made a fifteen-puzzle of your Gamerpicture! If you want to solve mine, buy the Fifteen Indie Game from XBLM!", new List<Gamer>() { friendCollection[selectedFriend] }.AsEnumerable<Gamer>());
+                                Guide.ShowComposeMessage(player, "Hey " + friendCollection[selectedFriend].Gamertag + "! I just made a fifteen-puzzle of your Gamerpicture! If you want to solve mine, buy the Fifteen Indie Game from XBLM!", new List<Gamer>() { friendCollection[selectedFriend] });
                                 currentGameState = GameState.LoadingGamer;
                             }
                         }
@@ -2075,7 +2075,7 @@ namespace Fifteen
             #endregion
 
             #region Selector
-            if (!IsPreviewing && currentGameState != GameState.Finished && !IsPreviewing)
+            if (!IsPreviewing && currentGameState != GameState.Finished)
             {
 
                 BasicEffect selector_model_effect = (BasicEffect)selectorModel.Meshes[0].Effects[0];

@@ -131,7 +131,7 @@ namespace Fifteen
 					// shapeRect for the ellipse preview.
 					if (Vector2.Distance(new Vector2(512 / 2), new Vector2(x, y)) < 512 / 2)
 					{
-						elipseColor[y * 512 + x] = new Color(Color.White, 255); ;
+						elipseColor[y * 512 + x] = new Color(Color.White, 255);
 					}
 					else
 					{
@@ -213,9 +213,9 @@ namespace Fifteen
 					// the first.
 					if (activeColor < 0)
 					{
-						activeColor = (int)color.Count() - 1;
+						activeColor = color.Count() - 1;
 					}
-					else if (activeColor > (int)color.Count() - 1)
+					else if (activeColor > color.Count() - 1)
 					{
 						activeColor = 0;
 					}
@@ -309,7 +309,7 @@ namespace Fifteen
 								break;
 							case PaintTool.Elipse:
 								//Elipse
-								float d = (float)shapeRect.Width / (float)shapeRect.Height;
+								float d = (float)shapeRect.Width / shapeRect.Height;
 								// Columns are scaled by the aspect ratio d so a circle of diameter
 								// Height maps onto the Width x Height box.
 								for (int y = 0; y < shapeRect.Height; y++)
