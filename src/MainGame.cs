@@ -84,7 +84,7 @@ namespace Fifteen
         Matrix view, projection;
 
         Vector3 cameraOffset = Vector3.Zero;
-        bool mainManuCamMovement = false;
+        bool mainMenuCamMovement = false;
         int translationDirection;
         float mainMenuCamRotationTime = 0;
 
@@ -709,7 +709,7 @@ namespace Fifteen
                             if (Guide.IsTrialMode && (signedInGamer == null && activePuzzle == 1 || signedInGamer != null && activePuzzle == 2) || !Guide.IsTrialMode)
                             {
                                 soundBank.PlayCue("forward");
-                                mainManuCamMovement = false;
+                                mainMenuCamMovement = false;
                                 translationDirection = 0;
                                 translatingViewCamPos = mainMenuCamPos;
                                 // The camera glide is split into 50 equal steps from the menu
@@ -1032,7 +1032,7 @@ namespace Fifteen
 
                                 List<Texture2D> pieces = Puzzle.CreatePuzzle(tex, graphics.GraphicsDevice).ToList();
 
-                                bool identity = false;
+                                bool equalPieces = false;
                                 // Each piece is compared as 128x128 pixels, which is one quarter
                                 // of the 512-pixel painting per side.
                                 Color[] colorData1 = new Color[128 * 128], colorData2 = new Color[128 * 128];
@@ -1055,21 +1055,21 @@ namespace Fifteen
                                             break;
                                         }
                                         pieces[m].GetData(colorData2);
-                                        identity = true;
+                                        equalPieces = true;
                                         for (int k = 0; k < 128 * 128; k++)
                                         {
                                             if (colorData1[k] != colorData2[k])
                                             {
-                                                identity = false;
+                                                equalPieces = false;
                                                 break;
                                             }
                                         }
-                                        if (identity)
+                                        if (equalPieces)
                                         {
                                             break;
                                         }
                                     }
-                                    if (identity)
+                                    if (equalPieces)
                                     {
                                         break;
                                     }
@@ -1082,7 +1082,7 @@ namespace Fifteen
                                     piece.Dispose();
                                 }
 
-                                if (!identity)
+                                if (!equalPieces)
                                 {
                                     Guide.BeginShowKeyboardInput(player, "Name Puzzle", "Name your puzzle.", "Puzzle " + puzzle.Count.ToString(), new AsyncCallback(textInput.SetText), null);
                                     currentGameState = GameState.PaintStudio_savepuzzle;
@@ -1281,7 +1281,7 @@ namespace Fifteen
 
         private void UpdateVariables(GameTime gameTime)
         {
-            if (mainManuCamMovement)
+            if (mainMenuCamMovement)
             {
                 mainMenuCamRotationTime += (float)gameTime.ElapsedGameTime.TotalMilliseconds / 1000;
                 // The menu camera orbits at height 4 and turns by t/3 radians. Its distance from
@@ -1364,7 +1364,7 @@ namespace Fifteen
                             BackgroundMusicIsPlaying = true;
                             StartMusic();
                         }
-                        mainManuCamMovement = true;
+                        mainMenuCamMovement = true;
                         currentGameState = GameState.ActivationScreen;
                     }
                     break;
@@ -1409,9 +1409,9 @@ namespace Fifteen
                     }
 
                     float spaceBeforeText = 40;
-                    float speedSelector = 1.3f;
-                    spriteBatch.Draw(mainmenu_selectorTexture, new Vector2(screen.Width / 2, 8 * screen.Height / 15) + scaleMenu * new Vector2(0, font.MeasureString(menuStrings[currentMainMenuItem]).Y * currentMainMenuItem) - new Vector2(scaleMenu * font.MeasureString(menuStrings[currentMainMenuItem]).X / 2 + spaceBeforeText, 0), null, Color.White, totalGameTime, new Vector2(mainmenu_selectorTexture.Width / 2, mainmenu_selectorTexture.Height / 2), speedSelector, SpriteEffects.None, 0);
-                    spriteBatch.Draw(mainmenu_selectorTexture, new Vector2(screen.Width / 2, 8 * screen.Height / 15) + scaleMenu * new Vector2(0, font.MeasureString(menuStrings[currentMainMenuItem]).Y * currentMainMenuItem) + new Vector2(scaleMenu * font.MeasureString(menuStrings[currentMainMenuItem]).X / 2 + spaceBeforeText, 0), null, Color.White, -totalGameTime, new Vector2(mainmenu_selectorTexture.Width / 2, mainmenu_selectorTexture.Height / 2), speedSelector, SpriteEffects.FlipHorizontally, 0);
+                    float scaleSelector = 1.3f;
+                    spriteBatch.Draw(mainmenu_selectorTexture, new Vector2(screen.Width / 2, 8 * screen.Height / 15) + scaleMenu * new Vector2(0, font.MeasureString(menuStrings[currentMainMenuItem]).Y * currentMainMenuItem) - new Vector2(scaleMenu * font.MeasureString(menuStrings[currentMainMenuItem]).X / 2 + spaceBeforeText, 0), null, Color.White, totalGameTime, new Vector2(mainmenu_selectorTexture.Width / 2, mainmenu_selectorTexture.Height / 2), scaleSelector, SpriteEffects.None, 0);
+                    spriteBatch.Draw(mainmenu_selectorTexture, new Vector2(screen.Width / 2, 8 * screen.Height / 15) + scaleMenu * new Vector2(0, font.MeasureString(menuStrings[currentMainMenuItem]).Y * currentMainMenuItem) + new Vector2(scaleMenu * font.MeasureString(menuStrings[currentMainMenuItem]).X / 2 + spaceBeforeText, 0), null, Color.White, -totalGameTime, new Vector2(mainmenu_selectorTexture.Width / 2, mainmenu_selectorTexture.Height / 2), scaleSelector, SpriteEffects.FlipHorizontally, 0);
                     
                     
                     if (Guide.IsTrialMode && signedInGamer != null && signedInGamer.IsSignedInToLive)
@@ -1672,16 +1672,16 @@ namespace Fifteen
                     for (int i = 0; i < chars.Length; i++)
                     {
                         float speed = 30;
-                        float tmp = 0;
+                        float lift = 0;
                         Color c = Color.LightGray;
                         // The highlight sweeps across the title, then pauses for about ten
                         // character steps before it repeats.
                         if (i < (totalGameTime * speed) % (chars.Length + 10))
                         {
-                            tmp = -3;
+                            lift = -3;
                             c = Color.White;
                         }
-                        DrawFont(chars[i].ToString(), new Vector2(screen.Width / 2, screen.Height / 4) - font.MeasureString(loadText) / 2 + new Vector2(font.MeasureString(loadText.Substring(0, i)).X + tmp, 0), Vector2.Zero, 1);
+                        DrawFont(chars[i].ToString(), new Vector2(screen.Width / 2, screen.Height / 4) - font.MeasureString(loadText) / 2 + new Vector2(font.MeasureString(loadText.Substring(0, i)).X + lift, 0), Vector2.Zero, 1);
                     }
 
                     puzzleWidth = 300;
@@ -1702,14 +1702,14 @@ namespace Fifteen
                     for (int i = 0; i < chars.Length; i++)
                     {
                         float speed = 30;
-                        float tmp = 0;
+                        float lift = 0;
                         Color c = Color.LightGray;
                         if (i < (totalGameTime * speed) % (chars.Length + 10))
                         {
-                            tmp = -3;
+                            lift = -3;
                         }
 
-                        DrawFont(chars[i].ToString(), new Vector2(screen.Width / 2, 8 * screen.Height / 11) - scale * font.MeasureString(text2) / 2 + scale * new Vector2(font.MeasureString(text2.Substring(0, i)).X + tmp, 0), Vector2.Zero, scale);
+                        DrawFont(chars[i].ToString(), new Vector2(screen.Width / 2, 8 * screen.Height / 11) - scale * font.MeasureString(text2) / 2 + scale * new Vector2(font.MeasureString(text2.Substring(0, i)).X + lift, 0), Vector2.Zero, scale);
                     }
 
                     DrawControls(new string[] { " ", "Change Puzzle",
@@ -1755,7 +1755,7 @@ namespace Fifteen
                     {
                         // This dialog uses a smaller text scale so its longer line fits inside the
                         // box.
-                        float tmp = ProportionalSize(0.48f);
+                        float textScale = ProportionalSize(0.48f);
                         string pressText;
 
                         if (signedInGamer != null && signedInGamer.IsSignedInToLive)
@@ -1767,15 +1767,15 @@ namespace Fifteen
                             pressText = "Press       or        to continue trial.";
                         }
 
-                        DrawFont(pressText, new Vector2(screen.Width * 4 / 5 - 15, screen.Height * 2 / 3) - font.MeasureString(pressText) * tmp, Vector2.Zero, tmp);
-                        spriteBatch.DrawString(controllerFont, "'", new Vector2(screen.Width * 4 / 5 - 15 + font.MeasureString("Press ").X * tmp, screen.Height * 2 / 3 - 30) - font.MeasureString(pressText) * tmp, Color.White, 0, Vector2.Zero, tmp, SpriteEffects.None, 0);
+                        DrawFont(pressText, new Vector2(screen.Width * 4 / 5 - 15, screen.Height * 2 / 3) - font.MeasureString(pressText) * textScale, Vector2.Zero, textScale);
+                        spriteBatch.DrawString(controllerFont, "'", new Vector2(screen.Width * 4 / 5 - 15 + font.MeasureString("Press ").X * textScale, screen.Height * 2 / 3 - 30) - font.MeasureString(pressText) * textScale, Color.White, 0, Vector2.Zero, textScale, SpriteEffects.None, 0);
                         if (signedInGamer != null && signedInGamer.IsSignedInToLive)
                         {
-                            spriteBatch.DrawString(controllerFont, ")", new Vector2(screen.Width * 4 / 5 - 15 + font.MeasureString("Press       to open Marketplace, or ").X * tmp, screen.Height * 2 / 3 - 30) - font.MeasureString(pressText) * tmp, Color.White, 0, Vector2.Zero, tmp, SpriteEffects.None, 0);
+                            spriteBatch.DrawString(controllerFont, ")", new Vector2(screen.Width * 4 / 5 - 15 + font.MeasureString("Press       to open Marketplace, or ").X * textScale, screen.Height * 2 / 3 - 30) - font.MeasureString(pressText) * textScale, Color.White, 0, Vector2.Zero, textScale, SpriteEffects.None, 0);
                         }
                         else
                         {
-                            spriteBatch.DrawString(controllerFont, ")", new Vector2(screen.Width * 4 / 5 - 15 + font.MeasureString("Press       or ").X * tmp, screen.Height * 2 / 3 - 30) - font.MeasureString(pressText) * tmp, Color.White, 0, Vector2.Zero, tmp, SpriteEffects.None, 0);
+                            spriteBatch.DrawString(controllerFont, ")", new Vector2(screen.Width * 4 / 5 - 15 + font.MeasureString("Press       or ").X * textScale, screen.Height * 2 / 3 - 30) - font.MeasureString(pressText) * textScale, Color.White, 0, Vector2.Zero, textScale, SpriteEffects.None, 0);
                         }
                     }
                     break;
@@ -1889,14 +1889,14 @@ namespace Fifteen
             int itemlength = strings.Length / 2;
             Viewport viewport = graphics.GraphicsDevice.Viewport;
             float scale = ProportionalSize(0.5f);
-            float tmp = 0.35f;
+            float glyphScale = 0.35f;
 
             for (int i = 0; i < itemlength; i++)
             {
                 DrawFont(strings[i * 2 + 1], new Vector2((1 + i) * viewport.Width / (itemlength + 1), y), font.MeasureString(strings[i * 2 + 1]) / 2, scale);
                 // The button glyph sits just left of its label, 5 pixels beyond the label's scaled
                 // half width.
-                spriteBatch.DrawString(controllerFont, strings[i * 2], new Vector2((1 + i) * viewport.Width / (itemlength + 1) - font.MeasureString(strings[i * 2 + 1]).X * scale / 2 - controllerFont.MeasureString(strings[i * 2]).X * tmp - 5, y), Color.White, 0, new Vector2(0, controllerFont.MeasureString(strings[i * 2]).Y / 2), tmp, SpriteEffects.None, 0);
+                spriteBatch.DrawString(controllerFont, strings[i * 2], new Vector2((1 + i) * viewport.Width / (itemlength + 1) - font.MeasureString(strings[i * 2 + 1]).X * scale / 2 - controllerFont.MeasureString(strings[i * 2]).X * glyphScale - 5, y), Color.White, 0, new Vector2(0, controllerFont.MeasureString(strings[i * 2]).Y / 2), glyphScale, SpriteEffects.None, 0);
             }
         }
 
@@ -1915,14 +1915,14 @@ namespace Fifteen
             for (int i = 0; i < chars.Length; i++)
             {
                 // Characters in the highlighted band are lifted by 4 units times size.
-                float tmp = 0;
+                float lift = 0;
                 Color c = Color.White;
                 if (speedDelay.Contains(i % 15))
                 {
-                    tmp = -4;
+                    lift = -4;
                     c = Color.LightGray;
                 }
-                DrawFont(chars[i].ToString(), new Vector2(graphics.GraphicsDevice.Viewport.Width / 2, height) - size * font.MeasureString(String) / 2 + size * new Vector2(font.MeasureString(String.Substring(0, i)).X, tmp), Vector2.Zero, size, c);
+                DrawFont(chars[i].ToString(), new Vector2(graphics.GraphicsDevice.Viewport.Width / 2, height) - size * font.MeasureString(String) / 2 + size * new Vector2(font.MeasureString(String.Substring(0, i)).X, lift), Vector2.Zero, size, c);
             }
         }
 
@@ -1961,12 +1961,12 @@ namespace Fifteen
                 Vector3 delta = 10 * Vector3.Transform(new Vector3(GamePad.GetState(player).ThumbSticks.Right, 0), Matrix.CreateRotationX(-MathHelper.PiOver2));
                 if (Vector3.Distance(cameraOffset, delta) > 0.1f)
                 {
-                    Vector3 tmp = delta - cameraOffset;
-                    tmp.Normalize();
+                    Vector3 step = delta - cameraOffset;
+                    step.Normalize();
                     // The camera eases in by one tenth of the remaining distance per frame and
                     // stops once it is within 0.1 of the target.
-                    tmp *= Vector3.Distance(delta, cameraOffset) / 10;
-                    cameraOffset += tmp;
+                    step *= Vector3.Distance(delta, cameraOffset) / 10;
+                    cameraOffset += step;
                     audioListener.Position = inGameCamPos + cameraOffset;
                 }
                 view = Matrix.CreateLookAt(inGameCamPos + cameraOffset, cameraLookAt, Vector3.Up);
@@ -2001,7 +2001,7 @@ namespace Fifteen
                     else
                     {
                         cameraOffset = Vector3.Zero;
-                        mainManuCamMovement = true;
+                        mainMenuCamMovement = true;
                         translationDirection = 0;
                         currentGameState = GameState.MainMenu;
                     }
@@ -2021,8 +2021,8 @@ namespace Fifteen
 
             #region Tiles
             // Only the tile in the selected slot gets the sliding offset. When selector is the
-            // gap, no tile matches and k1 is -1.
-            int k1 = tile.ToList().IndexOf(selector);
+            // gap, no tile matches and slidingTile is -1.
+            int slidingTile = tile.ToList().IndexOf(selector);
             for (int i = 0; i < tile.Length; i++)
             {
 
@@ -2040,7 +2040,7 @@ namespace Fifteen
                     tile_model_effect.View = view;
                     tile_model_effect.Projection = projection;
 
-                    if (i == k1)
+                    if (i == slidingTile)
                     {
                         tile_model_effect.World = Matrix.CreateTranslation(tileStandardPositions[tile[i]] + tileTranslation);
                     }
@@ -2079,9 +2079,9 @@ namespace Fifteen
             {
 
                 BasicEffect selector_model_effect = (BasicEffect)selectorModel.Meshes[0].Effects[0];
-                // tmp runs from 0 to 0.5, so the selector's red and blue pulse between 0.5 and 1.
-                float tmp = (float)((Math.Sin(totalGameTime * 10) + 1) / 4);
-                selector_model_effect.DiffuseColor = new Color(0.5f + tmp, 0, 0.5f + tmp).ToVector3();
+                // pulse runs from 0 to 0.5, so the selector's red and blue pulse between 0.5 and 1.
+                float pulse = (float)((Math.Sin(totalGameTime * 10) + 1) / 4);
+                selector_model_effect.DiffuseColor = new Color(0.5f + pulse, 0, 0.5f + pulse).ToVector3();
                 selector_model_effect.EnableDefaultLighting();
                 selector_model_effect.View = view;
                 selector_model_effect.Projection = projection;

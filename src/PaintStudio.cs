@@ -380,9 +380,9 @@ namespace Fifteen
 		/// fast motion leaves no gaps. The 0.5 step along the stroke helps fill the gaps left by
 		/// rounding the rotated points. The eraser paints white.
 		/// </summary>
-		void PaintBrushEraser(bool IsEreaser)
+		void PaintBrushEraser(bool IsEraser)
 		{
-			Color c = IsEreaser ? Color.White : color[activeColor];
+			Color c = IsEraser ? Color.White : color[activeColor];
 			float dist = Vector2.Distance(IntV(paintMarker), IntV(previousPaintMarker));
 			Vector2 drawpos = Vector2.Zero;
 			for (float y = -brushsize / 2; y < dist + brushsize / 2; y += 0.5f)
